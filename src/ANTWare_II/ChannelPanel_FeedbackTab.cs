@@ -116,6 +116,14 @@ namespace ANTWare_II
             Dispatcher.BeginInvoke(displayAppendText,
                     System.Windows.Threading.DispatcherPriority.Background, new object[] { toDisplay });
         }
+
+        /// <summary>
+        /// Replaces the text of the display.
+        /// </summary>
+        public void setText(string newText)
+        {
+            textBox_FeedbackDisplay.Text = newText;
+        }
         #endregion End Event-Handlers (Public)
 
         #region Event-Handlers (Private)

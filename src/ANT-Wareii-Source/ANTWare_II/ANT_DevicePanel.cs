@@ -10,7 +10,6 @@ using ANTWare_II.Profiles;
 using System.IO;
 using Microsoft.Win32;
 using ANT_Managed_Library;
-using ANT_Managed_Library.ANT_Private;
 using System.Data;
 using System.Threading;
 
@@ -56,7 +55,7 @@ namespace ANTWare_II
         public int lastSelectedChannel = 0;
 
         public ANT_Device ant_device;
-        private string deviceLabel;
+        internal string deviceLabel;
         StreamWriter dumpFile;
 
         #region Initialization
@@ -255,6 +254,7 @@ namespace ANTWare_II
         {
             if (isSelectedDevice) deSelect();
             hParentWindow.stackPanel_DeviceList.Children.Remove(this);
+            hParentWindow.raiseDeviceRemoved(this);
 
             if (_chPanels != null)
             {

@@ -8,7 +8,7 @@ namespace ANTWare_II.Profiles
     //Purpose: to save / load program's settings 
     public class SettingsProfile
     {
-        public enum feedbackLimits { NoLimits = -2, ToTextbox = -1 }
+        public enum feedbackLimits { NoLimits = -2, ToTextbox = -1, LimitBufTo50000 = 50000 }
 
         private static String settingsFileURL = MainWindow.userDirectory + "ANTWareII_Preferences.xml";
 
