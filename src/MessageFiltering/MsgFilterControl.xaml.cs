@@ -19,6 +19,7 @@ namespace ANTWare_II.MessageFiltering
             set { knownChannels[comboBox_ChannelSelection.SelectedIndex].currentFilters = value; }
         }
         private List<ANT_ChannelPanel> knownChannels;
+        private bool showingChannel = false; //set while the selected channel's state is shown, so the check box's handlers leave its filters alone
 
         public MsgFilterControl(List<ANT_ChannelPanel> currentChannels)
         {
@@ -56,6 +57,7 @@ namespace ANTWare_II.MessageFiltering
 
         private void checkBox_ExcludeRepeats_Checked(object sender, RoutedEventArgs e)
         {
+            if (showingChannel) return;
             FilterOutRepeats repFilter = new FilterOutRepeats();
             repFilter.lastMessage = null;
             selectedFilter.EnabledFilters.filterCollection.Add(repFilter);
@@ -63,6 +65,7 @@ namespace ANTWare_II.MessageFiltering
 
         private void checkBox_ExcludeRepeats_Unchecked(object sender, RoutedEventArgs e)
         {
+            if (showingChannel) return;
             foreach (FilterBase filt in selectedFilter.EnabledFilters.filterCollection)
                 if (filt is FilterOutRepeats)
                 {
@@ -143,6 +146,7 @@ namespace ANTWare_II.MessageFiltering
                 this.radioButton_ShowOnlyBytes.IsChecked = true;
 
 
+            showingChannel = true;
             this.checkBox_ExcludeRepeats.IsChecked = false;
             foreach (FilterBase filt in selectedFilter.EnabledFilters.filterCollection)
             {
@@ -152,6 +156,7 @@ namespace ANTWare_II.MessageFiltering
                     break;
                 }
             }
+            showingChannel = false;
         }
     }
 }

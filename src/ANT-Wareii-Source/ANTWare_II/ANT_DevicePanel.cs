@@ -430,7 +430,7 @@ namespace ANTWare_II
             {
                 byte[] rawMsgContents = MessagingPanel.parseTextBoxHex(textBox_WriteMessage, 0, int.MaxValue);
                 byte[] msgID = MessagingPanel.parseTextBoxHex(textBox_WriteMsgID, 1, 1);
-                printLine("Writing msg: " + rawMsgContents[0] + "," + BitConverter.ToString(rawMsgContents));
+                printLine("Writing msg: " + msgID[0] + "," + BitConverter.ToString(rawMsgContents));
                 if (!ant_device.writeRawMessageToDevice(msgID[0], rawMsgContents)) throw new Exception("Writing Message Failed");
             }
             catch (Exception ex)

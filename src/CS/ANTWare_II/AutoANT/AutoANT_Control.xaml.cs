@@ -195,8 +195,8 @@ namespace ANTWare_II.AutoANT
             {
                 this.selectedTask.script.Close();
                 this.loadedScripts.Remove(this.selectedTask);
-                if (this.listBox_LoadedScripts.Items.Count > 0) this.listBox_LoadedScripts.SelectedItem = 0;
                 this.listBox_LoadedScripts.Items.Refresh();
+                if (this.listBox_LoadedScripts.Items.Count > 0) this.listBox_LoadedScripts.SelectedIndex = 0;
             }
         }
 
