@@ -238,6 +238,7 @@ namespace ANTWare_II
 
         private void button_sendBurst_Click(object sender, RoutedEventArgs e)
         {
+            FileStream FS = null;
             try
             {
                 byte[] writeArray;                                              // The actual information that will be sent contained here
@@ -250,7 +251,7 @@ namespace ANTWare_II
                         promptForBurstFile();                                   // otherwise stop, this burst is now canceled
                     }
 
-                    FileStream FS = new System.IO.FileStream(textBlock_burstFilepath.Text, FileMode.Open);		// Create a filestream to convert the file into our writeArray
+                    FS = new System.IO.FileStream(textBlock_burstFilepath.Text, FileMode.Open, FileAccess.Read);		// Create a filestream to convert the file into our writeArray
 
                     if (FS.Length > 2147483647)								// The maximum size of a byte[] is ~2GB (can't fit a long (int64) into an array), so check if we are above
                     {
@@ -296,6 +297,10 @@ namespace ANTWare_II
             catch (Exception e1)
             {
                 MessageBox.Show(e1.Message, "Burst Transfer Error");
+            }
+            finally
+            {
+                if (FS != null) FS.Close();
             }
         }
 

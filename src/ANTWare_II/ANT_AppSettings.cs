@@ -98,10 +98,6 @@ namespace ANTWare_II
             {                
                 status_pakker_ = status_pakker[i];
                 tidligere_status_ = tidligere_status[i];
-                if(start_telling[i] == 2)
-                {
-                    totalt_antall_mistede_pakker[i] = totalt_antall_mistede_pakker[i] + status_pakker_ - 1;
-                }
                 if(start_telling[i] == 1)
                 {
                     start_telling[i] = 2;

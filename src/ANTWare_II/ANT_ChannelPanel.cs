@@ -275,6 +275,7 @@ namespace ANTWare_II
             }
 
             printToDisplays("Configuring Channel...");
+            if (channelAssigned) configStep("Unassign channel", hChannel.unassignChannel(500));
             bool configured = configStep("Assign channel", hChannel.assignChannelExt(newProfile.channelType, newProfile.networkNum, newProfile.channelTypeExt, 500))
                 && configStep("Set channel ID", hChannel.setChannelID(newProfile.deviceNumber, newProfile.pairingOn, newProfile.deviceType, newProfile.transmissionType, 500))
                 && configStep("Set period", hChannel.setChannelPeriod(newProfile.msgPeriod, 500))

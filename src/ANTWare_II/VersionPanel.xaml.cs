@@ -67,7 +67,7 @@ namespace ANTWare_II
             this.awaitingResponse = false;
             if (!e.Cancelled && e.Error == null)
             {
-                String urlVersion = (String)e.Result;
+                String urlVersion = ((String)e.Result).Trim();
                 if (compareWithVersion(urlVersion))
                 {
                     label_update.Content = "ANTware II is up to date!"
@@ -89,7 +89,8 @@ namespace ANTWare_II
 
         private bool compareWithVersion(String urlVersion)
         {
-            if (urlVersion.Equals(currentVersion))
+            Version publishedVersion;
+            if (Version.TryParse(urlVersion, out publishedVersion) && publishedVersion <= new Version(currentVersion))
                 return true;
             else
                 return false;

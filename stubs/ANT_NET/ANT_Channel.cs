@@ -49,13 +49,13 @@ namespace ANT_Managed_Library
         }
 
         /// <summary>
-        /// Answers a configuration command: refused while the channel is open
+        /// Answers a configuration command: refused while the channel is open, and an assignment while it is assigned
         /// </summary>
         private bool configure(ANT_ReferenceLibrary.ANTMessageID command, Action apply)
         {
             lock (this)
             {
-                if (state >= SEARCHING)
+                if (state >= SEARCHING || (command == ANT_ReferenceLibrary.ANTMessageID.ASSIGN_CHANNEL_0x42 && state != UNASSIGNED))
                 {
                     channelEvent(command, ANT_ReferenceLibrary.ANTEventID.CHANNEL_IN_WRONG_STATE_0x15);
                     return false;
@@ -98,6 +98,11 @@ namespace ANT_Managed_Library
         public bool assignChannelExt(ANT_ReferenceLibrary.ChannelType channelTypeByte, byte networkNumber, ANT_ReferenceLibrary.ChannelTypeExtended extAssignByte, uint responseWaitTime)
         {
             return configure(ANT_ReferenceLibrary.ANTMessageID.ASSIGN_CHANNEL_0x42, () => { type = channelTypeByte; networkNum = networkNumber; state = ASSIGNED; });
+        }
+
+        public bool unassignChannel(uint responseWaitTime)
+        {
+            return configure(ANT_ReferenceLibrary.ANTMessageID.UNASSIGN_CHANNEL_0x41, () => state = UNASSIGNED);
         }
 
         public bool setChannelID(ushort deviceNumber, bool pairingEnabled, byte deviceTypeID, byte transmissionTypeID, uint responseWaitTime)

@@ -39,6 +39,7 @@ namespace ANT_Managed_Library
             VERSION_0x3E = 0x3E,
             EVENT_0x40 = 0x40,
             CHANNEL_EVENT_0x40 = 0x40,
+            UNASSIGN_CHANNEL_0x41 = 0x41,
             ASSIGN_CHANNEL_0x42 = 0x42,
             CHANNEL_MESG_PERIOD_0x43 = 0x43,
             CHANNEL_SEARCH_TIMEOUT_0x44 = 0x44,

@@ -354,7 +354,7 @@ namespace ANTWare_II
                 serial += (response.messageContents[1] << 8);
                 serial += (response.messageContents[2] << 16);
                 serial += (response.messageContents[3] << 24);
-                printLine("Serial #: " + serial);
+                printLine("Serial #: " + (uint)serial);
             }
             catch (Exception ex)
             {
@@ -449,9 +449,10 @@ namespace ANTWare_II
             if (openFileDialog1.ShowDialog() != true) return;
 
             printLine("Load Script Begin >>>");
+            StreamReader dataInput = null;
             try
             {
-                StreamReader dataInput = new StreamReader(openFileDialog1.FileName);
+                dataInput = new StreamReader(openFileDialog1.FileName);
                 if (!ant_device.script_Clear(500)) throw new Exception("Failed to clear NVM");
                 printLine(">>>Load: Clear NVM");
 
@@ -479,7 +480,7 @@ namespace ANTWare_II
                                 printLine(">>>Load: End sector");
                                 break;
                             case ('C'):
-                                if (workingLine.Substring(workingLine.LastIndexOf("]")).Length > 1) throw new Exception("Stray characters after last bracket \"" + inputLine + "\"");
+                                if (workingLine.Substring(workingLine.LastIndexOf("]") + 1).Length > 0) throw new Exception("Stray characters after last bracket \"" + inputLine + "\"");
                                 string[] commandReadIn = workingLine.Substring(1).Trim().Split(new string[] { "[", "]" }, StringSplitOptions.RemoveEmptyEntries);
                                 byte[] commandSend = new byte[commandReadIn.Length];
 
@@ -505,6 +506,10 @@ namespace ANTWare_II
                 System.Windows.MessageBox.Show(ex.Message, "Load Script Error");
                 printLine(">>>Load script: FAIL");
             }
+            finally
+            {
+                if (dataInput != null) dataInput.Close();
+            }
         }
 
         private void button_ScriptDump_Click(object sender, RoutedEventArgs e)
@@ -517,6 +522,8 @@ namespace ANTWare_II
 
                 if (saveFileDialog1.ShowDialog() != true) return;
 
+                ant_device.deviceResponse -= saveScriptDump;
+                if (dumpFile != null) dumpFile.Close();
                 dumpFile = new StreamWriter(saveFileDialog1.FileName);
                 ant_device.deviceResponse += saveScriptDump;                
             }

@@ -54,6 +54,8 @@ namespace ANTWare_II
         {
             clearStatsList();
 
+            hParentWindow.deviceAdded -= parentWindow_deviceAdded;
+            hParentWindow.deviceRemoved -= parentWindow_deviceRemoved;
             instance = null;
         }
 
@@ -333,13 +335,13 @@ namespace ANTWare_II
                 {
                     label_instRSSI.Content = stats.instRSSI.ToString();
 
-                    label_avgRSSI.Content = ((double)stats.totalRSSI / (double)stats.RSSIValues.Count).ToString("0.0");
+                    lock (stats) { label_avgRSSI.Content = ((double)stats.totalRSSI / (double)stats.RSSIValues.Count).ToString("0.0"); }
                 }
                 else
                 {
                     label_instRSSI.Content = ((double)stats.instRSSI / 100).ToString("0.00");
 
-                    label_avgRSSI.Content = ((double)stats.totalRSSI / (double)stats.RSSIValues.Count / 100).ToString("0.00");
+                    lock (stats) { label_avgRSSI.Content = ((double)stats.totalRSSI / (double)stats.RSSIValues.Count / 100).ToString("0.00"); }
                 }
             }
             else
@@ -444,12 +446,14 @@ namespace ANTWare_II
                         break;
                 }
                 
-                TxAckPassRate = (((double)numTxAck) * 100) / (numTxAck + numTxAckFail);
-                RxPassRate = (((double)(numRxAck + numRxBdcst)) * 100) / (numRxAck + numRxBdcst + numRxAckFail + numRxBdcstFail);
+                if (numTxAck + numTxAckFail > 0)
+                    TxAckPassRate = (((double)numTxAck) * 100) / (numTxAck + numTxAckFail);
+                if (numRxAck + numRxBdcst + numRxAckFail + numRxBdcstFail > 0)
+                    RxPassRate = (((double)(numRxAck + numRxBdcst)) * 100) / (numRxAck + numRxBdcst + numRxAckFail + numRxBdcstFail);
 
-                if (attachedDisplay != null)
+                lock (this)
                 {
-                    lock (attachedDisplay)
+                    if (attachedDisplay != null)
                     {
                         attachedDisplay.Dispatcher.BeginInvoke(
                             new Action<StatisticsWindow.Statistics>(attachedDisplay.refreshAllStats),
@@ -486,7 +490,7 @@ namespace ANTWare_II
 
             internal void detachFromStatsWindow()
             {
-                lock (attachedDisplay)
+                lock (this)
                 {
                     attachedDisplay = null;
                 }
@@ -508,8 +512,11 @@ namespace ANTWare_II
                 haveExtendedRSSI = false;
                 haveARCTRSSI = false;
                 instRSSI = 0;
-                totalRSSI = 0;
-                RSSIValues.Clear();
+                lock (this)
+                {
+                    totalRSSI = 0;
+                    RSSIValues.Clear();
+                }
             }
             private void extractExtendedRSSI(ANT_Response resp)
             {
@@ -532,13 +539,16 @@ namespace ANTWare_II
 
                 if (haveExtendedRSSI)
                 {
-                    totalRSSI += instRSSI;
-
-                    RSSIValues.Enqueue(instRSSI);
-
-                    if (RSSIValues.Count >= RSSIFilterSize)
+                    lock (this)
                     {
-                        totalRSSI -= RSSIValues.Dequeue();
+                        totalRSSI += instRSSI;
+
+                        RSSIValues.Enqueue(instRSSI);
+
+                        if (RSSIValues.Count > RSSIFilterSize)
+                        {
+                            totalRSSI -= RSSIValues.Dequeue();
+                        }
                     }
                 }
             }
@@ -548,13 +558,16 @@ namespace ANTWare_II
                 instRSSI = BitConverter.ToInt16(resp.messageContents, 7);
                 haveARCTRSSI = true;
 
-                totalRSSI += instRSSI;
-
-                RSSIValues.Enqueue(instRSSI);
-
-                if (RSSIValues.Count >= RSSIFilterSize)
+                lock (this)
                 {
-                    totalRSSI -= RSSIValues.Dequeue();
+                    totalRSSI += instRSSI;
+
+                    RSSIValues.Enqueue(instRSSI);
+
+                    if (RSSIValues.Count > RSSIFilterSize)
+                    {
+                        totalRSSI -= RSSIValues.Dequeue();
+                    }
                 }
             }
 

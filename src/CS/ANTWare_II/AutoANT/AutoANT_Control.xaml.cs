@@ -47,12 +47,11 @@ namespace ANTWare_II.AutoANT
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            try
+            foreach (LoadedScript ls in this.loadedScripts)
             {
-                foreach (LoadedScript ls in this.loadedScripts)
-                    ls.script.Close();
+                try { ls.script.Close(); }
+                catch (ObjectDisposedException) { /*no-op*/}
             }
-            catch (ObjectDisposedException) { /*no-op*/}
 
             this.hParentWindow.deviceAdded -= instance.parentWindow_deviceListChanged;
             this.hParentWindow.deviceRemoved -= instance.parentWindow_deviceListChanged;
@@ -159,7 +158,7 @@ namespace ANTWare_II.AutoANT
                 this.listBox_LoadedScripts.Items.Refresh();
 
                 if (this.checkBox_SelectOutputOnly.IsChecked == true)
-                    this.FeedbackDisplay_ScriptOutputDisplay.setText(this.selectedTask.output.ToString());
+                    lock (this.selectedTask.output) { this.FeedbackDisplay_ScriptOutputDisplay.setText(this.selectedTask.output.ToString()); }
             }
             else
             {
@@ -551,17 +550,17 @@ namespace ANTWare_II.AutoANT
 
             internal void ClearOutput()
             {
-                lock (this.output) { this.output = new StringBuilder(); }
+                lock (this.output) { this.output.Clear(); }
             }
 
             public static string getConglomerateOutput()
             {
-                return conglomerateOutput.ToString();
+                lock (conglomerateOutput) { return conglomerateOutput.ToString(); }
             }
 
             public static void ClearConglomerateOutput()
             {
-                lock (conglomerateOutput) { conglomerateOutput = new StringBuilder(); }
+                lock (conglomerateOutput) { conglomerateOutput.Clear(); }
             }
         }
 
@@ -575,7 +574,7 @@ namespace ANTWare_II.AutoANT
         {
             this.printSelectedOnlyRef = true;
             if (this.selectedTask != null)
-                this.FeedbackDisplay_ScriptOutputDisplay.setText(this.selectedTask.output.ToString());
+                lock (this.selectedTask.output) { this.FeedbackDisplay_ScriptOutputDisplay.setText(this.selectedTask.output.ToString()); }
             else
                 this.FeedbackDisplay_ScriptOutputDisplay.setText("");
         }
