@@ -537,7 +537,7 @@ namespace ANTWare_II
             { 
                 switch(response.responseID)
                 {
-                    case(87): //Script event
+                    case((byte)ANT_ReferenceLibrary.ANTMessageID.SCRIPT_CMD_0x57): //Script event
                         switch(response.messageContents[0])
                         {
                             case((byte)ANT_ReferenceLibrary.SensRcoreScriptCommandCodes.DUMP_SCRIPT_END_0x04):
@@ -557,7 +557,7 @@ namespace ANTWare_II
                                 throw new Exception("Saving dump failed. Received non script command, ensure no other events are occuring when attempting a memory dump");
                         }
                         break;
-                    case (86): //Script data
+                    case ((byte)ANT_ReferenceLibrary.ANTMessageID.SCRIPT_DATA_0x56): //Script data
                         dumpFile.WriteLine("C [" + BitConverter.ToString(response.messageContents).Replace("-", "][") + "]");
                         break;
                     case((byte)ANT_ReferenceLibrary.ANTMessageID.EVENT_0x40):

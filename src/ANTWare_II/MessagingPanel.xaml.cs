@@ -253,7 +253,7 @@ namespace ANTWare_II
 
                     FS = new System.IO.FileStream(textBlock_burstFilepath.Text, FileMode.Open, FileAccess.Read);		// Create a filestream to convert the file into our writeArray
 
-                    if (FS.Length > 2147483647)								// The maximum size of a byte[] is ~2GB (can't fit a long (int64) into an array), so check if we are above
+                    if (FS.Length > int.MaxValue)								// The maximum size of a byte[] is ~2GB (can't fit a long (int64) into an array), so check if we are above
                     {
                         writeArray = new byte[0];									// If the file is going to be larger than what can be sent, put it in a temp array and concat as we send
                         int bytesRead = int.MaxValue;								// Track how many bytes what read on the last iteration of our while loop, initialize it high so we start reading

@@ -406,7 +406,7 @@ namespace ANTWare_II
                         break;
 
                     case (byte)ANT_ReferenceLibrary.ANTMessageID.CHANNEL_EVENT_0x40:
-                        if (resp.messageContents[1] == 0x01)
+                        if (resp.messageContents[1] == (byte)ANT_ReferenceLibrary.ANTMessageID.RF_EVENT_0x01)
                         {
                             switch ((ANT_ReferenceLibrary.ANTEventID)resp.messageContents[2])
                             {
