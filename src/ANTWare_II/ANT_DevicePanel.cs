@@ -365,8 +365,8 @@ namespace ANTWare_II
 
         private void button_setTxPower_Click(object sender, RoutedEventArgs e)
         {
-            if (ant_device.setTransmitPowerForAllChannels((ANT_ReferenceLibrary.TransmitPower)(byte)(3 - comboBox_TxPower.SelectedIndex), 500))
-                printLine("Set All Channel Tx Power to " + Environment.NewLine + (ANT_ReferenceLibrary.TransmitPower)(byte)(3 - comboBox_TxPower.SelectedIndex));
+            if (ant_device.setTransmitPowerForAllChannels((ANT_ReferenceLibrary.TransmitPower)(3 - comboBox_TxPower.SelectedIndex), 500))
+                printLine("Set All Channel Tx Power to " + Environment.NewLine + (ANT_ReferenceLibrary.TransmitPower)(3 - comboBox_TxPower.SelectedIndex));
             else
             {
                 printLine("Failed to set all channel tx power");
@@ -394,7 +394,7 @@ namespace ANTWare_II
             printLine("Starting CW Test...");
             try
             {
-                ANT_ReferenceLibrary.TransmitPower powerToTest = (ANT_ReferenceLibrary.TransmitPower)(byte)(3 - comboBox_CWPower.SelectedIndex);
+                ANT_ReferenceLibrary.TransmitPower powerToTest = (ANT_ReferenceLibrary.TransmitPower)(3 - comboBox_CWPower.SelectedIndex);
                 byte freqToTest = byte.Parse(textBox_CW_RFreq.Text);
                 if (!ant_device.startCWTest(powerToTest, freqToTest, 500))
                     throw new Exception("Failed to start CW test mode");

@@ -319,7 +319,7 @@ namespace ANTWare_II
             stopWatch.Stop();
 
             underlyingChannel.printToDisplays("  Burst Result: " + retCode + Environment.NewLine +
-                                                            "  Time in burst: " + stopWatch.ElapsedMilliseconds + "ms"); ;
+                                                            "  Time in burst: " + stopWatch.ElapsedMilliseconds + "ms");
         }
 
         // ********** EXTENDED **********

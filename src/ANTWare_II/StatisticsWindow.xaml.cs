@@ -335,13 +335,13 @@ namespace ANTWare_II
                 {
                     label_instRSSI.Content = stats.instRSSI.ToString();
 
-                    lock (stats) { label_avgRSSI.Content = ((double)stats.totalRSSI / (double)stats.RSSIValues.Count).ToString("0.0"); }
+                    lock (stats) { label_avgRSSI.Content = ((double)stats.totalRSSI / stats.RSSIValues.Count).ToString("0.0"); }
                 }
                 else
                 {
                     label_instRSSI.Content = ((double)stats.instRSSI / 100).ToString("0.00");
 
-                    lock (stats) { label_avgRSSI.Content = ((double)stats.totalRSSI / (double)stats.RSSIValues.Count / 100).ToString("0.00"); }
+                    lock (stats) { label_avgRSSI.Content = ((double)stats.totalRSSI / stats.RSSIValues.Count / 100).ToString("0.00"); }
                 }
             }
             else

@@ -67,7 +67,7 @@ namespace ANTWare_II
             this.awaitingResponse = false;
             if (!e.Cancelled && e.Error == null)
             {
-                String urlVersion = ((String)e.Result).Trim();
+                String urlVersion = e.Result.Trim();
                 if (compareWithVersion(urlVersion))
                 {
                     label_update.Content = "ANTware II is up to date!"

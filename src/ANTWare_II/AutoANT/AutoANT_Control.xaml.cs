@@ -115,7 +115,7 @@ namespace ANTWare_II.AutoANT
                 else if (this.listBox_DeviceList.SelectedIndex < 0)
                     throw new Exception("No device selected to run script on.");
 
-                LoadedScript loadedScript = this.loadScript((ANT_DevicePanel)this.hParentWindow.stackPanel_DeviceList.Children[this.listBox_DeviceList.SelectedIndex], this.textBox_ScriptPath.Text.ToString());
+                LoadedScript loadedScript = this.loadScript((ANT_DevicePanel)this.hParentWindow.stackPanel_DeviceList.Children[this.listBox_DeviceList.SelectedIndex], this.textBox_ScriptPath.Text);
 
                 
                 if (this.checkBox_LogOutput.IsChecked == true)
