@@ -177,7 +177,7 @@ namespace ANTWare_II
         #endregion
 
         #region GUI Interface Events
-        private void expander1_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        private void expander_DeviceDisplay_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             if (!button_Reset.IsMouseOver && !button_Release.IsMouseOver)
             {
@@ -378,9 +378,9 @@ namespace ANTWare_II
         {
             try
             {
-                byte[] keyToSet = MessagingPanel.parseTextBoxHex(textBox_NetNumber, 8, 8);
+                byte[] keyToSet = MessagingPanel.parseTextBoxHex(textBox_NetworkKey, 8, 8);
                 if (!ant_device.setNetworkKey((byte)comboBox_NetNumber.SelectedIndex, keyToSet, 500)) throw new Exception("Failed to set network key");
-                printLine("Set Network Key on net " + (byte)comboBox_NetNumber.SelectedIndex + " to " + Environment.NewLine + textBox_NetNumber.Text);
+                printLine("Set Network Key on net " + (byte)comboBox_NetNumber.SelectedIndex + " to " + Environment.NewLine + textBox_NetworkKey.Text);
             }
             catch (Exception ex)
             {

@@ -296,7 +296,7 @@ namespace ANTWare_II
         }
         #endregion
         #region Reset button
-        private void button1_ResetStats_Click(object sender, RoutedEventArgs e)
+        private void button_ResetStats_Click(object sender, RoutedEventArgs e)
         {
             try
             {
