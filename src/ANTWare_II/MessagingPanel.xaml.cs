@@ -217,7 +217,7 @@ namespace ANTWare_II
             }
         }
 
-        private void label_burstFilepath_MouseClick(object sender, MouseButtonEventArgs e)
+        private void textBlock_burstFilepath_MouseUp(object sender, MouseButtonEventArgs e)
         {
             promptForBurstFile();
         }
