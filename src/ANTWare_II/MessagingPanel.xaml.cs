@@ -276,7 +276,6 @@ namespace ANTWare_II
                         FS.Read(writeArray, 0, (int)FS.Length);
                     }
 
-                    FS.Close();
                     underlyingChannel.printToDisplays("Sending burst by file: " + textBlock_burstFilepath.Text);
                 }
                 else																	// COUNTER - create an array based on the value of Size field (textToSend)
